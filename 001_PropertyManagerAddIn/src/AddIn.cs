@@ -31,6 +31,44 @@ namespace PropertyManagerAddIn
         InformationWindow m_InformationWindow;
         private SolidWorks.Interop.sldworks.SldWorks m_SwApp;
 
+        /// <summary>
+        /// Called by the host through the add-in base when the add-in is loaded: adds the command
+        /// group, creates the three windows owned by the host's frame, follows the active document,
+        /// publishes the diagnostics object and starts the usage upload.
+        /// </summary>
+        public override void OnConnect()
+        {
+            m_SwApp = Application.Sw;
+            CommandManager.AddCommandGroup<PMCommands_e>().CommandClick += OnCommandClick;
+
+            m_TableControl = new PropertiesTableWindow(Application);
+            m_PropertiesWrite = new PropertyWriterWindow(Application);
+            m_InformationWindow = new InformationWindow();
+            SetOwnerToSolidWorks(m_TableControl);
+            SetOwnerToSolidWorks(m_PropertiesWrite);
+            SetOwnerToSolidWorks(m_InformationWindow);
+
+            m_SwApp.ActiveModelDocChangeNotify += OnActiveModelDocChange;
+            m_DiagnosticsCookie = new PropertyManagerDiagnostics(this, System.Windows.Threading.Dispatcher.CurrentDispatcher).Register();
+
+            // The start date is kept from the first start on.
+            if (Properties.Settings.Default.StartDate == default(DateTime))
+            {
+                Properties.Settings.Default.StartDate = DateTime.Now;
+                Properties.Settings.Default.Save();
+            }
+
+            Analytics.AnalyticsUpload(Application);
+        }
+
+        /// <summary>Undoes the connect when the host unloads the add-in; the settings keep the writer's property names.</summary>
+        public override void OnDisconnect()
+        {
+            m_SwApp.ActiveModelDocChangeNotify -= OnActiveModelDocChange;
+            PropertyManagerDiagnostics.Revoke(m_DiagnosticsCookie);
+            Properties.Settings.Default.Save();
+        }
+
         /// <summary>Acceptance-test access to the table window.</summary>
         internal PropertiesTableWindow TableWindow => m_TableControl;
 

@@ -38,6 +38,29 @@ namespace PropertyManagerAddIn
         /// <summary>Suppresses <see cref="Changed"/> notifications while set.</summary>
         public bool Suppress { get; set; }
 
+        /// <summary>Attaches the handlers, kept in the fields, to the part's or the assembly's events.</summary>
+        public LockedModelWatcher(SwApp.ModelDoc2 model)
+        {
+            m_Part = model as SwApp.PartDoc;
+            m_Assembly = model as SwApp.AssemblyDoc;
+            if (m_Part != null)
+            {
+                m_Part.DestroyNotify2 += m_PartDestroy = PartDestroy;
+                m_Part.AddCustomPropertyNotify += m_PartAddPrp = PartAddPrp;
+                m_Part.ChangeCustomPropertyNotify += m_PartChangePrp = PartChangePrp;
+                m_Part.DeleteCustomPropertyNotify += m_PartDeletePrp = PartDeletePrp;
+            }
+            if (m_Assembly != null)
+            {
+                m_Assembly.DestroyNotify2 += m_AssmDestroy = AssmDestroy;
+                m_Assembly.AddItemNotify += m_AssmAddItem = AssmAddItem;
+                m_Assembly.DeleteItemNotify += m_AssmDeleteItem = AssmDeleteItem;
+                m_Assembly.AddCustomPropertyNotify += m_AssmAddPrp = AssmAddPrp;
+                m_Assembly.ChangeCustomPropertyNotify += m_AssmChangePrp = AssmChangePrp;
+                m_Assembly.DeleteCustomPropertyNotify += m_AssmDeletePrp = AssmDeletePrp;
+            }
+        }
+
         /// <summary>
         /// Suppress blocks only Changed, while Destroyed is always raised; the 0 returned is the
         /// event handler's int result.

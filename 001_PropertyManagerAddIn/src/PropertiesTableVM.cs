@@ -1808,7 +1808,7 @@ namespace PropertyManagerAddIn
                 foreach (PropertyTarget target in numberTargets)
                 {
                     string error;
-                    try { error = Write(() => m_PrpsReader.SetPropertyType(target, newType, skipInvalidValues: true)); }
+                    try { error = Write(() => m_PrpsReader.SetPropertyType(target, newType, allowNo: true)); }
                     catch (Exception ex) { error = ex.Message; }
 
                     if (error == null)
