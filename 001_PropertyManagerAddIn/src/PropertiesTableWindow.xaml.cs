@@ -22,6 +22,7 @@ using System.Windows.Automation.Provider;
 using System.Windows.Automation.Peers;
 using System.Runtime.InteropServices;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Input;
 using System.Windows.Documents;
@@ -900,5 +901,21 @@ namespace PropertyManagerAddIn
         }
 
         #endregion
+    }
+
+    /// <summary>Looks a column header's name up in the view model's ColumnBackgroundColors; unset when it has no colour.</summary>
+    public sealed class ColumnBackgroundConverter : IMultiValueConverter
+    {
+        public object Convert(object[] values, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            return values[0] is Dictionary<string, Brush> colors && values[1] is string column && colors.TryGetValue(column, out Brush brush)
+                ? brush
+                : DependencyProperty.UnsetValue;
+        }
+
+        public object[] ConvertBack(object value, Type[] targetTypes, object parameter, System.Globalization.CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
     }
 }
