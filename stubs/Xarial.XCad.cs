@@ -2,10 +2,11 @@
  * Stand-in for the xCAD add-in framework (the Xarial.XCad namespaces the add-in imports), which is
  * replaced here by the few members the add-in calls: the application (message box through the
  * host, close the host, the host object), the add-in base with its host-facing connect and
- * disconnect, and a command manager that adds one command group per enum and hands each click's
- * enum value to its CommandClick handlers.
+ * disconnect, and a command manager that adds one command group per enum, keeps it so that the
+ * host side can click its commands, and hands each click's enum value to its CommandClick handlers.
  */
 using System;
+using System.Collections.Generic;
 using SolidWorks.Interop.sldworks;
 using Xarial.XCad.Base.Enums;
 using Xarial.XCad.SolidWorks.UI;
@@ -55,7 +56,18 @@ namespace Xarial.XCad.SolidWorks.UI
 {
     public class SwCommandManager
     {
-        public EnumCommandGroup<TCmdEnum> AddCommandGroup<TCmdEnum>() where TCmdEnum : Enum => new EnumCommandGroup<TCmdEnum>();
+        readonly Dictionary<Type, object> m_Groups = new Dictionary<Type, object>();
+
+        public EnumCommandGroup<TCmdEnum> AddCommandGroup<TCmdEnum>() where TCmdEnum : Enum
+        {
+            var group = new EnumCommandGroup<TCmdEnum>();
+            m_Groups[typeof(TCmdEnum)] = group;
+            return group;
+        }
+
+        /// <summary>Host side: the group added for an enum, whose commands the host clicks.</summary>
+        public EnumCommandGroup<TCmdEnum> GetCommandGroup<TCmdEnum>() where TCmdEnum : Enum =>
+            (EnumCommandGroup<TCmdEnum>)m_Groups[typeof(TCmdEnum)];
     }
 }
 
