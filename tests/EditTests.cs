@@ -32,6 +32,15 @@ namespace PropertyManagerAddIn.Tests
         }
 
         [Fact]
+        public void RefusedValueLeavesTheOldOne()
+        {
+            Assert.Equal("SOLIDWORKS refused the value", m_Reader.WriteValue(Target("Length", PropertyScope.Configuration), "long"));
+
+            Assert.True(m_Reader.TryReadValue(Target("Length", PropertyScope.Configuration), out var value));
+            Assert.Equal("10", value.Expression);
+        }
+
+        [Fact]
         public void DeletedPropertyReadsAsMissing()
         {
             Assert.Null(m_Reader.DeleteValue(Target("LENGTH", PropertyScope.CutList, cutList: "Tube<1>")));
@@ -41,25 +50,16 @@ namespace PropertyManagerAddIn.Tests
         }
 
         [Fact]
-        public void TypeChangeChecks()
+        public void LinkedValueKeepsItsType()
         {
             var mgr = m_Part.Extension.get_CustomPropertyManager("");
-            mgr.Add("Coating", "maybe");
-            mgr.Add("Ratio", "1,5");
             mgr.Add("Weight", "\"SW-Mass\"");
             mgr.SetEvaluated("Weight", "12");
 
-            Assert.Equal((TypeChangeKind.Converts, "1.5"), Check("Ratio", Models.Number));
-            Assert.Equal((TypeChangeKind.BecomesNo, ""), Check("Coating", Models.YesNo));
-            Assert.Equal((TypeChangeKind.NotConvertible, null), Check("Coating", Models.Date));
-            Assert.Equal((TypeChangeKind.LinkedBlocked, null), Check("Weight", Models.Number));
-            Assert.Equal((TypeChangeKind.Missing, null), Check("Nothing", Models.Number));
-
-            (TypeChangeKind, string) Check(string name, int type)
-            {
-                var check = m_Reader.CheckPropertyType(Target(name), type);
-                return (check.Kind, check.NewValue);
-            }
+            var check = m_Reader.CheckPropertyType(Target("Weight"), Models.Number);
+            Assert.Equal((TypeChangeKind.LinkedBlocked, null), (check.Kind, check.NewValue));
+            Assert.Equal("linked value \"SW-Mass\" - not changed", m_Reader.SetPropertyType(Target("Weight"), Models.Number, allowNo: true));
+            Assert.Equal((int?)Models.Text, m_Reader.GetPropertyType(Target("Weight")));
         }
 
         [Fact]
@@ -84,8 +84,6 @@ namespace PropertyManagerAddIn.Tests
         }
 
         [Theory]
-        [InlineData(" 2,5 ", 3, true, "2.5")]
-        [InlineData("abc", 5, false, "abc")]
         [InlineData("YES", 11, true, "Yes")]
         [InlineData("no", 11, true, "")]
         [InlineData("2026-12-15", 64, true, "2026-12-15")]

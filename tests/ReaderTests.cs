@@ -92,5 +92,35 @@ namespace PropertyManagerAddIn.Tests
             Assert.Equal(new int?[] { 1, 0, 0, 1 }, new[] { "sub", "bolt", "pro", "ex" }.Select(n => quantities[n]));
             Assert.Equal(7, res.Rows.Count);
         }
+
+        [Fact]
+        public void PartsBelowAnExcludedSubassemblyAndUnloadedComponentsGiveNoRow()
+        {
+            var top = new AssemblyDoc("/b/top.sldasm");
+            top.AddConfiguration("Default");
+            var sub = Models.Doc(m_Sw, new AssemblyDoc("/b/sub.sldasm"), "Default");
+            var inner = Models.Doc(m_Sw, new PartDoc("/b/inner.sldprt"), "Default");
+            var s = top.AddComponent(sub.GetPathName(), "Default", sub);
+            s.ExcludeFromBOM = true;
+            top.AddComponent(inner.GetPathName(), "Default", inner, s);
+            top.AddComponent("/b/unloaded.sldprt", "Default", null);
+            m_Sw.Open(top);
+
+            Assert.Empty(Models.Reader(m_Sw).ReadProperties(new OptionsForReading()).Rows);
+            var res = Models.Reader(m_Sw).ReadProperties(new OptionsForReading { IncludeBomExcluded = true });
+            Assert.Equal(new[] { ("/b/inner.sldprt", (int?)1) }, res.Rows.Select(r => (r.FilePath, r.Quantity)));
+        }
+
+        [Fact]
+        public void OnlyMainReadsTheAssemblyItself()
+        {
+            Models.Top(m_Sw).AddConfiguration("Light");
+
+            var res = Models.Reader(m_Sw).ReadProperties(new OptionsForReading { IncludeOnlyMain = true });
+
+            Assert.Equal(new[] { ("/a/top.sldasm", "Default", (int?)null), ("/a/top.sldasm", "Light", null) },
+                res.Rows.Select(r => (r.FilePath, r.Configuration, r.Quantity)));
+            Assert.False(res.HasQuantity);
+        }
     }
 }
