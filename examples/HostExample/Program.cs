@@ -6,6 +6,7 @@
  * Start (Windows): dotnet run --project examples/HostExample
  */
 using System;
+using System.Collections.Generic;
 using System.Threading;
 using System.Windows.Threading;
 using PropertyManagerAddIn;
@@ -29,27 +30,28 @@ namespace HostExample
             var dispatcher = Dispatcher.CurrentDispatcher;
 
             // The console stands in for the host's toolbar; each click runs on the window thread.
+            var clicks = new Dictionary<string, PMCommands_e>
+            {
+                ["table"] = PMCommands_e.OpenPropertyManagerTable,
+                ["writer"] = PMCommands_e.OpenPropertyWriterWindow,
+                ["info"] = PMCommands_e.InformationWindow,
+            };
             new Thread(() =>
             {
                 Console.WriteLine("Commands: table, writer, info, quit");
-                while (true)
+                string line;
+                while ((line = Console.ReadLine()?.Trim().ToLowerInvariant() ?? "quit") != "quit")
                 {
-                    var line = Console.ReadLine()?.Trim().ToLowerInvariant() ?? "quit";
-                    switch (line)
-                    {
-                        case "table": dispatcher.BeginInvoke(new Action(() => commands.Click(PMCommands_e.OpenPropertyManagerTable))); break;
-                        case "writer": dispatcher.BeginInvoke(new Action(() => commands.Click(PMCommands_e.OpenPropertyWriterWindow))); break;
-                        case "info": dispatcher.BeginInvoke(new Action(() => commands.Click(PMCommands_e.InformationWindow))); break;
-                        case "quit":
-                            dispatcher.BeginInvoke(new Action(() =>
-                            {
-                                addIn.DisconnectFromSW();
-                                dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
-                            }));
-                            return;
-                        default: Console.WriteLine("Unknown command: " + line); break;
-                    }
+                    if (clicks.TryGetValue(line, out var command))
+                        dispatcher.BeginInvoke(new Action(() => commands.Click(command)));
+                    else
+                        Console.WriteLine("Unknown command: " + line);
                 }
+                dispatcher.BeginInvoke(new Action(() =>
+                {
+                    addIn.DisconnectFromSW();
+                    dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
+                }));
             }) { IsBackground = true }.Start();
 
             Dispatcher.Run();
