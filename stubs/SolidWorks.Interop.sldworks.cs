@@ -326,8 +326,11 @@ namespace SolidWorks.Interop.sldworks
 
         public string Name { get; }
         public CustomPropertyManager CustomPropertyManager { get; }
-        /// <summary>How the children of an assembly show in its BOM: hide 1, show 2, promote 3.</summary>
-        public int ChildComponentDisplayInBOM { get; set; } = (int)swChildComponentInBOMOption_e.swChildComponentsShow;
+        /// <summary>
+        /// How the children of an assembly show in its BOM. As in the host, 1 (named Hide) lists
+        /// them and is the default, 2 (named Show) shows the assembly as a single item, 3 promotes.
+        /// </summary>
+        public int ChildComponentDisplayInBOM { get; set; } = (int)swChildComponentInBOMOption_e.swChildComponentsHide;
 
         public Component2 GetRootComponent3(bool resolve) => (m_Owner as AssemblyDoc)?.Root;
     }

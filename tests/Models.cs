@@ -38,9 +38,9 @@ namespace PropertyManagerAddIn.Tests
         }
 
         /// <summary>
-        /// An active assembly: p2 twice; p10 once plus a suppressed instance; sub (BOM hides its
-        /// children) with two Toolbox bolts; pro (BOM promotes its children) with three pins; and
-        /// a BOM-excluded part.
+        /// An active assembly: p2 twice; p10 once plus a suppressed instance; mid (BOM lists its
+        /// children, the default) with p10 once more; sub (BOM shows it as a single item) with two
+        /// Toolbox bolts; pro (BOM promotes its children) with three pins; and a BOM-excluded part.
         /// </summary>
         public static AssemblyDoc Top(SldWorks sw)
         {
@@ -53,13 +53,14 @@ namespace PropertyManagerAddIn.Tests
             var bolt = part("bolt");
             bolt.Extension.ToolboxPartType = 1;
             var sub = Doc(sw, new AssemblyDoc("/a/sub.sldasm"), "Default");
-            ((Configuration)sub.GetConfigurationByName("Default")).ChildComponentDisplayInBOM = 1;
+            ((Configuration)sub.GetConfigurationByName("Default")).ChildComponentDisplayInBOM = 2;
+            var mid = Doc(sw, new AssemblyDoc("/a/mid.sldasm"), "Default");
             var pro = Doc(sw, new AssemblyDoc("/a/pro.sldasm"), "Default");
             ((Configuration)pro.GetConfigurationByName("Default")).ChildComponentDisplayInBOM = 3;
 
             Component2 add(ModelDoc2 doc, Component2 parent = null) => top.AddComponent(doc.GetPathName(), "Default", doc, parent);
             add(p2); add(p2);
-            add(p10); add(p10).Suppression = 0;
+            add(p10); add(p10).Suppression = 0; add(p10, add(mid));
             var s = add(sub); add(bolt, s); add(bolt, s);
             var p = add(pro); var pin = part("pin"); add(pin, p); add(pin, p); add(pin, p);
             add(part("ex")).ExcludeFromBOM = true;

@@ -74,7 +74,7 @@ namespace PropertyManagerAddIn.Tests
             var res = Models.Reader(m_Sw).ReadProperties(new OptionsForReading());
 
             // Natural file order (p2 before p10); ids follow it.
-            Assert.Equal(new[] { ("p2", 2, 1), ("p10", 1, 2), ("pin", 3, 3) },
+            Assert.Equal(new[] { ("p2", 2, 1), ("p10", 2, 2), ("pin", 3, 3) },
                 res.Rows.Select(r => (System.IO.Path.GetFileNameWithoutExtension(r.FilePath), r.Quantity.Value, r.Id)));
             Assert.Equal("1", res.Rows[0].Values["Mass-CS"].Expression);
             Assert.True(res.HasQuantity);
@@ -88,9 +88,9 @@ namespace PropertyManagerAddIn.Tests
             var res = Models.Reader(m_Sw).ReadProperties(new OptionsForReading { IncludeAssemblies = true, IncludeToolBox = true, IncludeBomExcluded = true });
 
             var quantities = res.Rows.ToDictionary(r => System.IO.Path.GetFileNameWithoutExtension(r.FilePath), r => r.Quantity);
-            // A hiding subassembly counts but not its bolts; a promoting one does not count itself.
-            Assert.Equal(new int?[] { 1, 0, 0, 1 }, new[] { "sub", "bolt", "pro", "ex" }.Select(n => quantities[n]));
-            Assert.Equal(7, res.Rows.Count);
+            // A single-item subassembly counts but not its bolts; a promoting one does not count itself.
+            Assert.Equal(new int?[] { 1, 1, 0, 0, 1 }, new[] { "mid", "sub", "bolt", "pro", "ex" }.Select(n => quantities[n]));
+            Assert.Equal(8, res.Rows.Count);
         }
 
         [Fact]

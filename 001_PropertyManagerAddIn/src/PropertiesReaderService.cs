@@ -42,13 +42,17 @@ namespace PropertyManagerAddIn
         /// <summary>Body folder type of a weldment cut-list folder</summary>
         private const int CutListFolderType = 5;
 
-        /// <summary>Child component display settings of a configuration in the bill of materials</summary>
-        private const int BomDisplayNoChildren = 1;
         /// <summary>
-        /// Fallback when a child's document or referenced configuration cannot be found, so the
-        /// child is counted and its children are walked.
+        /// Child component display settings of a configuration in the bill of materials: 2 (named
+        /// Show in the host's constants) lists the subassembly as a single item
         /// </summary>
-        private const int BomDisplayDefault = 2;
+        private const int BomDisplayNoChildren = 2;
+        /// <summary>
+        /// 1 lists the children (the host's default). Also the fallback when a child's document or
+        /// referenced configuration cannot be found, so the child is counted and its children are
+        /// walked.
+        /// </summary>
+        private const int BomDisplayDefault = 1;
         /// <summary>
         /// The component itself is not counted, but CountChildren still walks its children.
         /// </summary>

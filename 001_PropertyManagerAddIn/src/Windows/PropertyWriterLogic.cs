@@ -242,8 +242,8 @@ namespace PropertyManagerAddIn.Windows
         private static int ChildDisplayInBom(SolidWorks.Interop.sldworks.Component2 comp, string config)
         {
             // The option is read from the named configuration of an assembly model. Parts,
-            // unloaded models and unknown configuration names all return 2, which CollectBomAsync
-            // compares against the Promote and Hide options like any other value.
+            // unloaded models and unknown configuration names all return 1, the host's default,
+            // which lists the children.
             var doc = comp.GetModelDoc2() as SolidWorks.Interop.sldworks.ModelDoc2;
             if (doc != null && doc.GetType() == (int)SolidWorks.Interop.swconst.swDocumentTypes_e.swDocASSEMBLY)
             {
@@ -251,7 +251,7 @@ namespace PropertyManagerAddIn.Windows
                 if (conf != null)
                     return conf.ChildComponentDisplayInBOM;
             }
-            return 2;
+            return 1;
         }
 
         /// <summary>
@@ -343,8 +343,8 @@ namespace PropertyManagerAddIn.Windows
                         childDisplay[displayKey] = display;
                     }
                     // Promote gives no row but still walks the children, so they count as if they
-                    // sat one level up. Hide gives a row but skips the sub-tree. Any other value
-                    // gives both a row and a walk of the children.
+                    // sat one level up. Show (2, a single item in the host's BOM) gives a row but
+                    // skips the sub-tree. Any other value gives both a row and a walk of the children.
                     bool shows = display != (int)SolidWorks.Interop.swconst.swChildComponentInBOMOption_e.swChildComponentsPromote;
 
                     if (shows)
@@ -371,7 +371,7 @@ namespace PropertyManagerAddIn.Windows
 
                     // A child with an invisible BOM entry skips its whole sub-tree; even a child
                     // that does show there still has its own children to account for
-                    if (display != (int)SolidWorks.Interop.swconst.swChildComponentInBOMOption_e.swChildComponentsHide)
+                    if (display != (int)SolidWorks.Interop.swconst.swChildComponentInBOMOption_e.swChildComponentsShow)
                         await visit(child);
                 }
             }
