@@ -74,7 +74,7 @@ namespace PropertyManagerAddIn.Windows
             {
                 // Toolbox parts and unloaded components are skipped; components sharing path and
                 // referenced configuration count once, matching what the write will touch.
-                int count = ((object[])swModel.GetComponents(false)).Cast<Component2>()
+                int count = ((object[])swModel.GetComponents(false) ?? new object[0]).Cast<Component2>()
                     .Where(comps => comps.GetModelDoc2() is ModelDoc2 model && model.Extension.ToolboxPartType == 0)
                     .GroupBy(item => new { Path = item.GetPathName(), Config = item.ReferencedConfiguration })
                     .Select(group => group.First()).ToArray()
@@ -183,6 +183,10 @@ namespace PropertyManagerAddIn.Windows
                         WriteQuantity_Reg(boMPositions);
                     }
                 }
+                else
+                {
+                    throw new Exception("No assembly is opened");
+                }
 
                 System.Windows.MessageBox.Show("Properties have been written in successfully", "For your acknowledgment");
             }
@@ -248,9 +252,9 @@ namespace PropertyManagerAddIn.Windows
                             }
                         }
 
-                        // A subassembly whose children are hidden in the BOM is counted but not
-                        // entered.
-                        if (compDisplInBom != (int)swChildComponentDisplayInBomOption_e.swChildComponentHide)
+                        // A subassembly shown as a single item in the BOM (Show, value 2) is counted
+                        // but not entered.
+                        if (compDisplInBom != (int)swChildComponentDisplayInBomOption_e.swChildComponentShow)
                         {
                             GetBoMPositionCount(swComp, ref bom);
                         }
@@ -342,7 +346,8 @@ namespace PropertyManagerAddIn.Windows
                     }
 
                     //Evaluate that the REF QTY is same as Val
-                    double Vall = Math.Abs(bomPosition.quantity - (Convert.ToInt64(valout)));
+                    long.TryParse(valout, out long written);
+                    double Vall = Math.Abs(bomPosition.quantity - written);
                 }
             }
         }
