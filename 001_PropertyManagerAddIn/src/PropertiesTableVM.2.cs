@@ -191,6 +191,13 @@ namespace PropertyManagerAddIn
 
         private async System.Threading.Tasks.Task PerformOnReadProperties()
         {
+            // With no active document there is nothing to read.
+            if (!(swApp.ActiveDoc is SolidWorks.Interop.sldworks.ModelDoc2))
+            {
+                _ = MessageBox.Show("Activate a part or assembly, then press 'Read active model'.");
+                return;
+            }
+
             Satistics.readUsed++;
             MessageBoxResult result = MessageBoxResult.Yes;
 
@@ -514,8 +521,9 @@ namespace PropertyManagerAddIn
             // All three references point to the original instance again. Later edits therefore
             // change OriginalPropertiesTable directly, until the next read.
             FilteredPropertiesTable = PropertiesTable = OriginalPropertiesTable;
-            // OriginalPropertiesTable may already carry this handler from an earlier read, so the
-            // handler can be attached more than once and each edit written that many times.
+            // OriginalPropertiesTable may already carry this handler from an earlier read, so it
+            // is removed first and each edit is written once.
+            PropertiesTable.ColumnChanged -= OnColumnChanged;
             PropertiesTable.ColumnChanged += OnColumnChanged;
 
             ColumnDataForFilter?.Clear();
@@ -580,6 +588,16 @@ namespace PropertyManagerAddIn
                             // the table until a user enters a value, which OnColumnChanged then
                             // writes to the file.
                             row[enteredName] = "&$-<Does not exist>-$&";
+                        }
+                        // Filtering rebuilds from the original table, so the column is added there
+                        // too, and to the column list once that is in use.
+                        if (!OriginalPropertiesTable.Columns.Contains(enteredName))
+                        {
+                            OriginalPropertiesTable.Columns.Add(new DataColumn(enteredName) { DefaultValue = "&$-<Does not exist>-$&" });
+                        }
+                        if (ColumnDataForFilter.Count > 0)
+                        {
+                            ColumnDataForFilter.Add(new ListItem { IsSelected = true, Text = enteredName });
                         }
                         PropertiesTable = dataTable;
                         // A new table carries no handlers, so the write-back handler is attached
@@ -663,10 +681,11 @@ namespace PropertyManagerAddIn
                 StaysOpen = false
             };
 
-            // A second click while a popup is open only closes that popup. The popup created above
-            // stays open unless it is closed by a click elsewhere (StaysOpen is false).
+            // A second click while a popup is open only closes that popup, and the popup created
+            // above with it.
             if (CurrentPopup != null && CurrentPopup.IsOpen)
             {
+                popup.IsOpen = false;
                 CurrentPopup.IsOpen = false;
                 CurrentPopup = null;
                 return;
@@ -718,7 +737,10 @@ namespace PropertyManagerAddIn
                 // state.
                 MatchChangesInSelection(popupContent.listOfRowsValues.Items, rowDataForFilter);
 
+                // With everything selected this is the original table, which may already carry
+                // the handler.
                 PropertiesTable = FilteredPropertiesTable = DoFilterData(FilterColumns(OriginalPropertiesTable));
+                PropertiesTable.ColumnChanged -= OnColumnChanged;
                 PropertiesTable.ColumnChanged += OnColumnChanged;
 
                 // The header is coloured while at least one value in this column is unselected,
@@ -923,6 +945,7 @@ namespace PropertyManagerAddIn
                 MatchChangesInSelection(popupContent.listOfRowsValues.Items, ColumnDataForFilter);
 
                 PropertiesTable = FilteredPropertiesTable = DoFilterData(FilterColumns(OriginalPropertiesTable));
+                PropertiesTable.ColumnChanged -= OnColumnChanged;
                 PropertiesTable.ColumnChanged += OnColumnChanged;
 
                 if (ColumnDataForFilter.Any(member => member.IsSelected == false))
@@ -1000,9 +1023,9 @@ namespace PropertyManagerAddIn
                     }
                     else
                     {
-                        // If a selected column name is not in the source table, null is returned
-                        // instead of a partial table.
-                        return null;
+                        // A selected column name that is not in the source table, e.g. after a
+                        // read with other options, is left out.
+                        continue;
                     }
 
                     _ = filteredData.Columns.Add(originalColumn.ColumnName, originalColumn.DataType);
@@ -1058,12 +1081,12 @@ namespace PropertyManagerAddIn
         public void ReorderColumns(DataGrid dataGrid)
         {
             var dataGridColumns = dataGrid.Columns;
-            for (int i = 0; i < dataGridColumns.Count; i++)
+            foreach (DataGridColumn column in dataGridColumns.OrderBy(c => c.DisplayIndex))
             {
-                // Table columns are moved to each grid column's display index, so cell lookups by
-                // position follow the order shown on screen. This assumes the grid and the table
-                // have the same number of columns.
-                PropertiesTable.Columns[i].SetOrdinal(dataGridColumns[i].DisplayIndex);
+                // Table columns are moved to each grid column's display index, in display order
+                // and by name, so cell lookups by position follow the order shown on screen. This
+                // assumes the grid and the table have the same number of columns.
+                PropertiesTable.Columns[column.Header.ToString()].SetOrdinal(column.DisplayIndex);
             }
         }
 
@@ -1087,7 +1110,11 @@ namespace PropertyManagerAddIn
                     {
                         DataRow row = view.Row;
                         string ColumnHeader = info.Column.Header.ToString();
-                        row[ColumnHeader] = SplitString[0];
+                        // The read-only key columns (file path, configuration) are skipped.
+                        if (!row.Table.Columns[ColumnHeader].ReadOnly)
+                        {
+                            row[ColumnHeader] = SplitString[0];
+                        }
                     }
                 }
             }
@@ -1100,6 +1127,10 @@ namespace PropertyManagerAddIn
                 int positionRow = PropertiesTable.Rows.IndexOf(row);
                 DataRow dataRow = PropertiesTable.Rows[positionRow];
                 string ColumnHeader = selectedCells[0].Column.Header.ToString();
+                if (PropertiesTable.Columns[ColumnHeader].ReadOnly)
+                {
+                    return;
+                }
 
                 for (int i = 0; i < SplitString.Length; i++)
                 {
@@ -1127,8 +1158,12 @@ namespace PropertyManagerAddIn
                     DataRow row = view.Row;
                     string ColumnHeader = info.Column.Header.ToString();
                     // Each cleared cell raises ColumnChanged, so an empty string is written to the
-                    // file as the new value. The absence marker is not used here.
-                    row[ColumnHeader] = "";
+                    // file as the new value. The absence marker is not used here. The read-only key
+                    // columns are skipped.
+                    if (!row.Table.Columns[ColumnHeader].ReadOnly)
+                    {
+                        row[ColumnHeader] = "";
+                    }
                 }
             }
         }
