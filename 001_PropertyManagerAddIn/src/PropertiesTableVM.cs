@@ -587,8 +587,8 @@ namespace PropertyManagerAddIn
         }
 
         /// <summary>
-        /// Called before every read; the old watcher is disposed first so events from a previous
-        /// model can't mark this one stale or closed.
+        /// Called after every successful read; the old watcher is disposed first so events from a
+        /// previous model can't mark this one stale or closed.
         /// </summary>
         private void LockModel(ModelDoc2 model)
         {
@@ -754,9 +754,6 @@ namespace PropertyManagerAddIn
             // Computed before LockModel overwrites LockedModelPath; on the same model filters,
             // column ticks and user order are kept.
             bool sameModel = HasLockedModel && string.Equals(LockedModelPath, ((IModelDoc2)activeDoc).GetPathName(), StringComparison.OrdinalIgnoreCase);
-            // The lock moves to the active model before reading, so a failed read still leaves it
-            // locked while m_Data keeps the previous result.
-            LockModel(activeDoc);
 
             ReadResult data = null;
             var total = Stopwatch.StartNew();
@@ -792,6 +789,9 @@ namespace PropertyManagerAddIn
                 Mouse.OverrideCursor = null;
             }
 
+            // The lock moves to the active model only once it was read, so a failed read leaves
+            // the lock on the model whose rows are still shown.
+            LockModel(activeDoc);
             m_Data = data;
             // Row lookup is replaced together with m_Data; ToDictionary throws if two rows share
             // an Id.
@@ -2663,8 +2663,10 @@ namespace PropertyManagerAddIn
             }
 
             // Only cells of data rows in editable columns are cleared.
+            // Cells showing the missing-property placeholder are left absent.
             var targets = cells.Where(c => c.Item is DataRowView)
-                .Select(c => (Row: ((DataRowView)c.Item).Row, Column: c.Column.Header.ToString())).ToList();
+                .Select(c => (Row: ((DataRowView)c.Item).Row, Column: c.Column.Header.ToString()))
+                .Where(t => !Equals(t.Row[t.Column], "&$-<Does not exist>-$&")).ToList();
 
             if (!ConfirmOverwriteOfLinkedValues(targets))
             {

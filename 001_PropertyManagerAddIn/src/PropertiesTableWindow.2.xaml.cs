@@ -24,6 +24,8 @@ namespace PropertyManagerAddIn
         private readonly PropertiesReaderService m_PrpsReader;
         private DataGrid m_grid;
         private bool selecting;
+        /// <summary>Counts presses, so a scroll loop ends once a newer press has started its own.</summary>
+        private int m_SelectPress;
 
         /// <summary>
         /// Auto-scroll timing: the delay starts at 35 ms and shrinks toward 5 ms, so scrolling
@@ -142,6 +144,7 @@ namespace PropertyManagerAddIn
         private async void DataGrid_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             selecting = true;
+            int press = ++m_SelectPress;
             int currentDelay = initialDelay;
             // Rate is (35 - 5) / 2000 = 0.015, so each pass cuts the delay by 1.5%; the int cast
             // makes it reach the 5 ms floor quickly once small.
@@ -149,7 +152,7 @@ namespace PropertyManagerAddIn
             // Half-second wait so an ordinary click is released before any scrolling starts.
             await Task.Delay(500);
 
-            while (selecting)
+            while (selecting && press == m_SelectPress)
             {
                 selecting = true;
                 // The position is read from the original mouse-down event args, so it stays the

@@ -61,6 +61,8 @@ namespace PropertyManagerAddIn
         /// set.
         /// </summary>
         private bool selecting = false;
+        /// <summary>Counts presses, so a scroll loop ends once a newer press has started its own.</summary>
+        private int m_SelectPress;
         private ScrollViewer m_GridScrollViewer;
 
         // Rows outside the free version's row 1 are kept with disabled
@@ -411,6 +413,7 @@ namespace PropertyManagerAddIn
         private async void DataGrid_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             selecting = true;
+            int press = ++m_SelectPress;
 
             int currentDelay = initialDelay;
             // With the default fields this is (35 − 5) / 2000 = 0.015 per step.
@@ -420,7 +423,7 @@ namespace PropertyManagerAddIn
             // still held starts the edge scrolling.
             await Task.Delay(500);
 
-            while (selecting)
+            while (selecting && press == m_SelectPress)
             {
 
                 selecting = true;
