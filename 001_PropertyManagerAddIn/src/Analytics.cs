@@ -104,12 +104,13 @@ namespace PropertyManagerAddIn
             private static string GetCpuId()
             {
                 var cpuId = string.Empty;
-                var searcher = new System.Management.ManagementObjectSearcher("select ProcessorId from Win32_Processor");
+                using var searcher = new System.Management.ManagementObjectSearcher("select ProcessorId from Win32_Processor");
+                using var results = searcher.Get();
                 // Only the first processor returned is used; a null ProcessorId throws on ToString
                 // and ends the upload through the caller's catch.
-                foreach (System.Management.ManagementObject obj in searcher.Get().Cast<System.Management.ManagementObject>())
+                foreach (System.Management.ManagementObject obj in results.Cast<System.Management.ManagementObject>())
                 {
-                    cpuId = obj["ProcessorId"].ToString();
+                    using (obj) cpuId = obj["ProcessorId"].ToString();
                     break;
                 }
                 return cpuId;
@@ -118,10 +119,11 @@ namespace PropertyManagerAddIn
             private static string GetMotherboardSerial()
             {
                 var serialNumber = string.Empty;
-                var searcher = new System.Management.ManagementObjectSearcher("select SerialNumber from Win32_BaseBoard");
-                foreach (System.Management.ManagementObject obj in searcher.Get().Cast<System.Management.ManagementObject>())
+                using var searcher = new System.Management.ManagementObjectSearcher("select SerialNumber from Win32_BaseBoard");
+                using var results = searcher.Get();
+                foreach (System.Management.ManagementObject obj in results.Cast<System.Management.ManagementObject>())
                 {
-                    serialNumber = obj["SerialNumber"].ToString();
+                    using (obj) serialNumber = obj["SerialNumber"].ToString();
                     break;
                 }
                 return serialNumber;

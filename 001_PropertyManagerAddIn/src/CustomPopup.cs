@@ -59,8 +59,8 @@ namespace PropertyManagerAddIn
                 // Get the position of the parent window
                 Point parentPosition = new Point(_parentWindow.Left, _parentWindow.Top);
 
-                // Convert parent position to screen coordinates
-                Point screenPosition = _parentWindow.PointToScreen(parentPosition);
+                // The window's Left and Top are already screen coordinates
+                Point screenPosition = parentPosition;
 
                 // Set the popup's screen position
                 this.HorizontalOffset = screenPosition.X;

@@ -14,7 +14,7 @@ namespace PropertyManagerAddIn
     /// <summary>
     /// Holds no members.
     /// </summary>
-    internal class TableFilterLogic { 
+    internal partial class TableFilterLogic { 
         
 
      }

@@ -8,7 +8,7 @@ using Xarial.XCad.Documents;
 
 namespace PropertyManagerAddIn
 {
-    class TableFilterLogic
+    partial class TableFilterLogic
     {
         public TableFilterLogic()
         {
