@@ -194,7 +194,7 @@ namespace PropertyManagerAddIn
             // With no active document there is nothing to read.
             if (!(swApp.ActiveDoc is SolidWorks.Interop.sldworks.ModelDoc2))
             {
-                _ = MessageBox.Show("Activate a part or assembly, then press 'Read active model'.");
+                _ = MessageBox.Show("Activate a part or assembly, then press 'Properties'.");
                 return;
             }
 
