@@ -369,8 +369,8 @@ namespace PropertyManagerAddIn.Windows
                         }
                     }
 
-                    // A child with an invisible BOM entry skips its whole sub-tree; even a child
-                    // that does show there still has its own children to account for
+                    // A child shown as a single BOM item skips its whole sub-tree; any other child
+                    // still has its own children to account for
                     if (display != (int)SolidWorks.Interop.swconst.swChildComponentInBOMOption_e.swChildComponentsShow)
                         await visit(child);
                 }
