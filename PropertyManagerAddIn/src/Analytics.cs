@@ -55,8 +55,8 @@ namespace PropertyManagerAddIn
 
                 var machineCode = MachineCode.GetMachineCode();
                 var country = MachineCode.GetCountryFromEnvironment();
-                var readCount = PropertyManagerAddIn.Satistics.readUsed;
-                var writeCount = PropertyManagerAddIn.Satistics.writeUsed;
+                var readCount = PropertyManagerAddIn.Statistics.readUsed;
+                var writeCount = PropertyManagerAddIn.Statistics.writeUsed;
                 var startDate = PropertyManagerAddIn.Properties.Settings.Default.StartDate;
 
                 using (var client = new WebClient())

@@ -198,7 +198,7 @@ namespace PropertyManagerAddIn
                 return;
             }
 
-            Satistics.readUsed++;
+            Statistics.readUsed++;
             MessageBoxResult result = MessageBoxResult.Yes;
 
             // The extra prompt appears only when both options are set, because only that

@@ -736,7 +736,7 @@ namespace PropertyManagerAddIn
             // SetUI runs first so IsThisPartMode in the reading options matches the model about to
             // be read.
             SetUI();
-            Satistics.readUsed++;
+            Statistics.readUsed++;
             MessageBoxResult result = MessageBoxResult.Yes;
 
             // Only the combination of cut-list and all configurations asks first; any answer but

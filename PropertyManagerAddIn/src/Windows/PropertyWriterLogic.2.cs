@@ -59,7 +59,7 @@ namespace PropertyManagerAddIn.Windows
         }
         private async Task PerformOnWriteProperties()
         {
-            Satistics.writeUsed++;
+            Statistics.writeUsed++;
             SaveSettingsResults();
             Mouse.OverrideCursor = Cursors.Wait;
             // Writing runs off the UI thread; WriteProperties catches its own errors, so the

@@ -481,7 +481,7 @@ namespace PropertyManagerAddIn.Windows
             }
 
             // Counted only once every check has passed, before any property is written.
-            Satistics.writeUsed += 1;
+            Statistics.writeUsed += 1;
             SaveSettingsResults();
 
             IsBusy = true;
