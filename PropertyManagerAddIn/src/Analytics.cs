@@ -8,7 +8,6 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Specialized;
 using System.Globalization;
-using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using Xarial.XCad;
@@ -108,7 +107,7 @@ namespace PropertyManagerAddIn
                 using var results = searcher.Get();
                 // Only the first processor returned is used; a null ProcessorId throws on ToString
                 // and ends the upload through the caller's catch.
-                foreach (System.Management.ManagementObject obj in results.Cast<System.Management.ManagementObject>())
+                foreach (System.Management.ManagementObject obj in results)
                 {
                     using (obj) cpuId = obj["ProcessorId"].ToString();
                     break;
@@ -121,7 +120,7 @@ namespace PropertyManagerAddIn
                 var serialNumber = string.Empty;
                 using var searcher = new System.Management.ManagementObjectSearcher("select SerialNumber from Win32_BaseBoard");
                 using var results = searcher.Get();
-                foreach (System.Management.ManagementObject obj in results.Cast<System.Management.ManagementObject>())
+                foreach (System.Management.ManagementObject obj in results)
                 {
                     using (obj) serialNumber = obj["SerialNumber"].ToString();
                     break;

@@ -56,15 +56,13 @@ namespace PropertyManagerAddIn
         {
             if (_parentWindow != null)
             {
-                // Get the position of the parent window
+                // Get the position of the parent window; its Left and Top are already screen
+                // coordinates
                 Point parentPosition = new Point(_parentWindow.Left, _parentWindow.Top);
 
-                // The window's Left and Top are already screen coordinates
-                Point screenPosition = parentPosition;
-
                 // Set the popup's screen position
-                this.HorizontalOffset = screenPosition.X;
-                this.VerticalOffset = screenPosition.Y;
+                this.HorizontalOffset = parentPosition.X;
+                this.VerticalOffset = parentPosition.Y;
             }
         }
 

@@ -83,7 +83,7 @@ namespace PropertyManagerAddIn
         {
             // True for every non-assembly document, and for assemblies only when they are asked
             // for.
-            bool IncludeAssembly(ModelDoc2 doc) => options.IncludeAssemblies || ((IModelDoc2)doc).GetType() != (int)swDocumentTypes_e.swDocASSEMBLY;
+            bool IncludeAssembly(ModelDoc2 doc) => options.IncludeAssemblies || doc.GetType() != (int)swDocumentTypes_e.swDocASSEMBLY;
 
             // True for ordinary parts, and for Toolbox parts only when the option includes them.
             bool IncludeToolbox(ModelDoc2 doc) => options.IncludeToolBox || doc.Extension.ToolboxPartType == (int)swToolboxPartType_e.swNotAToolboxPart;
@@ -400,7 +400,7 @@ namespace PropertyManagerAddIn
         {
             var children = parent.GetChildren() as object[];
             if (children == null) return;
-            foreach (Component2 child in children.Cast<Component2>())
+            foreach (Component2 child in children)
             {
                 // A suppressed child is skipped together with its whole subtree.
                 if (child.GetSuppression() == (int)swComponentSuppressionState_e.swComponentSuppressed) continue;

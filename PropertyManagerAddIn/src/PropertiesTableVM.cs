@@ -596,8 +596,8 @@ namespace PropertyManagerAddIn
             m_Watcher = null;
 
             // The path may be empty for an unsaved model; the title then falls back to GetTitle.
-            LockedModelPath = ((IModelDoc2)model).GetPathName() ?? string.Empty;
-            m_LockedModelTitle = string.IsNullOrEmpty(LockedModelPath) ? ((IModelDoc2)model).GetTitle() : Path.GetFileName(LockedModelPath);
+            LockedModelPath = model.GetPathName() ?? string.Empty;
+            m_LockedModelTitle = string.IsNullOrEmpty(LockedModelPath) ? model.GetTitle() : Path.GetFileName(LockedModelPath);
             m_IsLockedModelOpen = true;
             m_IsTableStale = false;
 
@@ -727,7 +727,7 @@ namespace PropertyManagerAddIn
             var activeDoc = m_PrpsReader.GetActiveModel();
 
             //No open model or a drawing can't be read.
-            if (activeDoc == null || ((IModelDoc2)activeDoc).GetType() == (int)swDocumentTypes_e.swDocDRAWING)
+            if (activeDoc == null || activeDoc.GetType() == (int)swDocumentTypes_e.swDocDRAWING)
             {
                 MessageBox.Show("Activate a part or assembly, then press 'Read active model'.", "Property Manager", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
@@ -753,7 +753,7 @@ namespace PropertyManagerAddIn
 
             // Computed before LockModel overwrites LockedModelPath; on the same model filters,
             // column ticks and user order are kept.
-            bool sameModel = HasLockedModel && string.Equals(LockedModelPath, ((IModelDoc2)activeDoc).GetPathName(), StringComparison.OrdinalIgnoreCase);
+            bool sameModel = HasLockedModel && string.Equals(LockedModelPath, activeDoc.GetPathName(), StringComparison.OrdinalIgnoreCase);
 
             ReadResult data = null;
             var total = Stopwatch.StartNew();
@@ -866,7 +866,7 @@ namespace PropertyManagerAddIn
             if (!(swApp.ActiveDoc is ModelDoc2 modelDoc))
                 return;
 
-            int modelType = ((IModelDoc2)modelDoc).GetType();
+            int modelType = modelDoc.GetType();
 
             // Type 1 is a part and 2 an assembly; other types such as drawings leave the mode
             // unchanged.
