@@ -868,14 +868,13 @@ namespace PropertyManagerAddIn
 
             int modelType = modelDoc.GetType();
 
-            // Type 1 is a part and 2 an assembly; other types such as drawings leave the mode
-            // unchanged.
-            if (modelType == 1) // Part
+            // Other types such as drawings leave the mode unchanged.
+            if (modelType == (int)swDocumentTypes_e.swDocPART)
             {
                 ReceivedOptionsForReading.IsThisPartMode = true;
                 IsPartUICollapsed = false;
             }
-            else if (modelType == 2) // Assembly
+            else if (modelType == (int)swDocumentTypes_e.swDocASSEMBLY)
             {
                 ReceivedOptionsForReading.IsThisPartMode = false;
                 IsPartUICollapsed = true;
