@@ -312,7 +312,7 @@ namespace PropertyManagerAddIn
             {
                 _ = MessageBox.Show("Can't edit properties when the cutlist checkbox is included");
             }
-            else if ("&$-<Does not exist>-$&" != e.Row[e.Column, DataRowVersion.Proposed].ToString())
+            else if (PropertiesReaderService.Constants.emptyValue != e.Row[e.Column, DataRowVersion.Proposed].ToString())
             {
                 // The file path and configuration identify which model to write to. Column
                 // filtering can hide either of them, and then the edit cannot be written back.
@@ -357,7 +357,7 @@ namespace PropertyManagerAddIn
                 {
                     // Writing the marker raises ColumnChanged, and OnColumnChanged skips marker
                     // values, so the deleted property is not written back to the file.
-                    dataRow[propertyNameToBeDeleted] = "&$-<Does not exist>-$&";
+                    dataRow[propertyNameToBeDeleted] = PropertiesReaderService.Constants.emptyValue;
 
                     return "MadeEmpty";
                 }
@@ -587,13 +587,13 @@ namespace PropertyManagerAddIn
                             // Every row starts with the absence marker. The column exists only in
                             // the table until a user enters a value, which OnColumnChanged then
                             // writes to the file.
-                            row[enteredName] = "&$-<Does not exist>-$&";
+                            row[enteredName] = PropertiesReaderService.Constants.emptyValue;
                         }
                         // Filtering rebuilds from the original table, so the column is added there
                         // too, and to the column list once that is in use.
                         if (!OriginalPropertiesTable.Columns.Contains(enteredName))
                         {
-                            OriginalPropertiesTable.Columns.Add(new DataColumn(enteredName) { DefaultValue = "&$-<Does not exist>-$&" });
+                            OriginalPropertiesTable.Columns.Add(new DataColumn(enteredName) { DefaultValue = PropertiesReaderService.Constants.emptyValue });
                         }
                         if (ColumnDataForFilter.Count > 0)
                         {

@@ -274,7 +274,7 @@ namespace PropertyManagerAddIn
                     CellValue cell = GetCell(row, info);
                     // A missing property shows a placeholder string; OnColumnChanged ignores a
                     // commit of that exact text, so it is never written as a value.
-                    return cell == null ? "&$-<Does not exist>-$&" : (ShowExpressions ? cell.Expression : cell.Evaluated);
+                    return cell == null ? PropertiesReaderService.Constants.emptyValue : (ShowExpressions ? cell.Expression : cell.Evaluated);
             }
         }
 
@@ -1004,7 +1004,7 @@ namespace PropertyManagerAddIn
             string value = e.ProposedValue?.ToString() ?? string.Empty;
 
             //Rows not read from a model, or the placeholder of a missing property.
-            if (row == null || value == "&$-<Does not exist>-$&")
+            if (row == null || value == PropertiesReaderService.Constants.emptyValue)
             {
                 return;
             }
@@ -2665,7 +2665,7 @@ namespace PropertyManagerAddIn
             // Cells showing the missing-property placeholder are left absent.
             var targets = cells.Where(c => c.Item is DataRowView)
                 .Select(c => (Row: ((DataRowView)c.Item).Row, Column: c.Column.Header.ToString()))
-                .Where(t => !Equals(t.Row[t.Column], "&$-<Does not exist>-$&")).ToList();
+                .Where(t => !Equals(t.Row[t.Column], PropertiesReaderService.Constants.emptyValue)).ToList();
 
             if (!ConfirmOverwriteOfLinkedValues(targets))
             {
