@@ -383,11 +383,11 @@ namespace PropertyManagerAddIn
             }
         }
 
-        public void CalculateValuesOfSelectedCells(DataGrid dt)
+        public void CalculateValuesOfSelectedCells(DataGrid dataGrid)
         {
             // Rules: cells from one column give a sum, and cells from exactly two columns give a
             // product sum per row. Any other selection leaves the previous message unchanged.
-            if (dt.SelectedCells.Count > 1)
+            if (dataGrid.SelectedCells.Count > 1)
             {
                 bool isTheSameColumnSelected = true;
                 bool isSelectedCellProduct = true;
@@ -395,7 +395,7 @@ namespace PropertyManagerAddIn
 
                 HashSet<int> columnPos = new HashSet<int>();
 
-                foreach (DataGridCellInfo cellInfo in dt.SelectedCells)
+                foreach (DataGridCellInfo cellInfo in dataGrid.SelectedCells)
                 {
                     if (!(cellInfo.Item is DataRowView dataRowView))
                     {
@@ -449,7 +449,7 @@ namespace PropertyManagerAddIn
                     // (2, 3) and (4, 0.5) give 6 + 2 = 8.00.
                     var validRows = new HashSet<DataRow>();
 
-                    foreach (DataGridCellInfo cellInfo in dt.SelectedCells)
+                    foreach (DataGridCellInfo cellInfo in dataGrid.SelectedCells)
                     {
                         DataRow currentRow = (cellInfo.Item as DataRowView).Row;
 
@@ -481,7 +481,7 @@ namespace PropertyManagerAddIn
                 {
                     double cellsSum = 0.0;
 
-                    foreach (DataGridCellInfo cellInfo in dt.SelectedCells)
+                    foreach (DataGridCellInfo cellInfo in dataGrid.SelectedCells)
                     {
                         DataRowView dataRowView = cellInfo.Item as DataRowView;
                         DataRow dataRow = dataRowView.Row;

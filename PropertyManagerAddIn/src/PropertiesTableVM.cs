@@ -1353,20 +1353,20 @@ namespace PropertyManagerAddIn
             }
         }
 
-        public void CalculateValuesOfSelectedCells(DataGrid dt)
+        public void CalculateValuesOfSelectedCells(DataGrid dataGrid)
         {
             // A single cell or empty selection shows the hint; two or more cells are sum or
             // product-sum candidates.
-            if (dt.SelectedCells.Count > 1)
+            if (dataGrid.SelectedCells.Count > 1)
             {
-                var selectedColumns = true;
-                var selectedRows = true;
+                var isTheSameColumnSelected = true;
+                var isSelectedCellProduct = true;
                 int? lastColumnIndex = null;
                 var columnIndices = new HashSet<int>();
 
                 // The first pass counts distinct columns; a non-row item or a third column returns
                 // and leaves CalculatedValue unchanged.
-                foreach (DataGridCellInfo cell in dt.SelectedCells)
+                foreach (DataGridCellInfo cell in dataGrid.SelectedCells)
                 {
                     if (!(cell.Item is DataRowView rowView))
                         return;
@@ -1381,7 +1381,7 @@ namespace PropertyManagerAddIn
                     }
                     else if (lastColumnIndex != columnIndex)
                     {
-                        selectedColumns = false;
+                        isTheSameColumnSelected = false;
                     }
 
                     if (!columnIndices.Contains(columnIndex))
@@ -1397,53 +1397,53 @@ namespace PropertyManagerAddIn
                 // the plain sum.
                 if (columnIndices.Count != 2)
                 {
-                    selectedRows = false;
+                    isSelectedCellProduct = false;
                 }
                 // Commas are replaced by dots before parsing with en-US, so '1,5' and '1.5' both
                 // give 1.5; unparsable text counts as 0.
                 CultureInfo usa = CultureInfo.GetCultureInfo("en-US");
 
-                if (selectedRows)
+                if (isSelectedCellProduct)
                 {
-                    double res = 0;
+                    double productSum = 0;
 
                     // Each row is counted once even if both its cells are selected, and both
                     // values are read from the row even if only one cell is selected. Example:
                     // rows (2, 3.5) and (4, 1.25) give 7 + 5 = 12.00.
                     var countedRows = new HashSet<DataRow>();
-                    foreach (DataGridCellInfo cell in dt.SelectedCells)
+                    foreach (DataGridCellInfo cell in dataGrid.SelectedCells)
                     {
                         DataRow row = ((DataRowView)cell.Item).Row;
                         if (countedRows.Add(row))
                         {
-                            string i1 = row.ItemArray[columnIndices.First()].ToString();
-                            string i2 = row.ItemArray[columnIndices.Last()].ToString();
-                            double.TryParse(i1.Replace(",", "."), NumberStyles.Float, usa, out double t1);
-                            double.TryParse(i2.Replace(",", "."), NumberStyles.Float, usa, out double t2);
-                            res += t1 * t2;
+                            string firstValue = row.ItemArray[columnIndices.First()].ToString();
+                            string secondValue = row.ItemArray[columnIndices.Last()].ToString();
+                            double.TryParse(firstValue.Replace(",", "."), NumberStyles.Float, usa, out double valueX);
+                            double.TryParse(secondValue.Replace(",", "."), NumberStyles.Float, usa, out double valueY);
+                            productSum += valueX * valueY;
                         }
                     }
 
                     // N2 with the invariant culture gives two decimals and comma group separators,
                     // for example 1,234.50.
-                    CalculatedValue = "Product sum of two selected column's cells: " + res.ToString("N2", CultureInfo.InvariantCulture);
+                    CalculatedValue = "Product sum of two selected column's cells: " + productSum.ToString("N2", CultureInfo.InvariantCulture);
                     return;
                 }
 
-                if (selectedColumns)
+                if (isTheSameColumnSelected)
                 {
-                    double res = 0;
+                    double cellsSum = 0;
                     // One column: every selected cell's parsed value is added.
-                    foreach (DataGridCellInfo cell in dt.SelectedCells)
+                    foreach (DataGridCellInfo cell in dataGrid.SelectedCells)
                     {
                         DataRow row = ((DataRowView)cell.Item).Row;
                         int columnIndex = row.Table.Columns.IndexOf(cell.Column.Header.ToString());
 
-                        double.TryParse(row.ItemArray[columnIndex].ToString().Replace(",", "."), NumberStyles.Float, usa, out double t1);
-                        res += t1;
+                        double.TryParse(row.ItemArray[columnIndex].ToString().Replace(",", "."), NumberStyles.Float, usa, out double number);
+                        cellsSum += number;
                     }
 
-                    CalculatedValue = "Sum of selected cells: " + res.ToString("N2", CultureInfo.InvariantCulture);
+                    CalculatedValue = "Sum of selected cells: " + cellsSum.ToString("N2", CultureInfo.InvariantCulture);
                     return;
                 }
             }
