@@ -17,6 +17,6 @@ namespace PropertyManagerAddIn
         public string EnteredText => NameBox.Text;
 
         /// <summary>True when the property is to be configuration-specific.</summary>
-        public bool CustomProperty => ConfigurationSpecificBox.IsChecked == true;
+        public bool ConfigurationSpecific => ConfigurationSpecificBox.IsChecked == true;
     }
 }

@@ -554,7 +554,7 @@ namespace PropertyManagerAddIn
 
             string enteredName = string.Empty;
             NameInput nameInput = new NameInput();
-            Popup popTest = new Popup
+            Popup namePopup = new Popup
             {
                 AllowsTransparency = true,
                 Placement = PlacementMode.Mouse,
@@ -568,12 +568,12 @@ namespace PropertyManagerAddIn
                 enteredName = nameInput.EnteredText;
                 if (enteredName != null && enteredName != string.Empty)
                 {
-                    if (nameInput.CustomProperty)
+                    if (nameInput.ConfigurationSpecific)
                     {
                         enteredName += "-CS";
                     }
 
-                    popTest.IsOpen = false;
+                    namePopup.IsOpen = false;
                     // The new column is added to a copy, and the copy is then assigned to
                     // PropertiesTable. That assignment raises the change notification the grid
                     // needs to show the new column.
@@ -613,7 +613,7 @@ namespace PropertyManagerAddIn
             };
             nameInput.cancelButton.Click += (cancelSender, cancelArgs) =>
             {
-                popTest.IsOpen = false;
+                namePopup.IsOpen = false;
             };
         }
 

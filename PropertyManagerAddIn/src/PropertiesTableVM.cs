@@ -1496,7 +1496,7 @@ namespace PropertyManagerAddIn
 
             var nameInput = new NameInput();
             // The popup opens at the mouse and closes when the user clicks outside it.
-            Popup popTest = new Popup
+            Popup namePopup = new Popup
             {
                 AllowsTransparency = true,
                 Placement = PlacementMode.Mouse,
@@ -1514,10 +1514,10 @@ namespace PropertyManagerAddIn
                     return;
                 }
 
-                popTest.IsOpen = false;
+                namePopup.IsOpen = false;
 
                 //File vs configuration scope follows the checkbox; in merged mode a single column covers both
-                bool configScope = MergeProperties || nameInput.CustomProperty;
+                bool configScope = MergeProperties || nameInput.ConfigurationSpecific;
                 // The name goes into the configuration list when merged or when the checkbox is
                 // ticked, otherwise into the file list.
                 var propertyList = configScope ? m_Data.ConfigurationProperties : m_Data.FileProperties;
@@ -1553,7 +1553,7 @@ namespace PropertyManagerAddIn
 
             nameInput.cancelButton.Click += (cancelSender, cancelArgs) =>
             {
-                popTest.IsOpen = false;
+                namePopup.IsOpen = false;
             };
         }
 
