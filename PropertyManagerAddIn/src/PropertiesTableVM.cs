@@ -1716,7 +1716,7 @@ namespace PropertyManagerAddIn
             var linked = new List<string>();        //linked/expression – can't change the type
             // Every property that will be changed, whatever the new type; BecomesNo entries are
             // added here too and go ahead after the confirmation.
-            var numberTargets = new List<PropertyTarget>();
+            var targetsToChange = new List<PropertyTarget>();
 
             Mouse.OverrideCursor = Cursors.Wait;
             try
@@ -1744,7 +1744,7 @@ namespace PropertyManagerAddIn
                         // after the confirmation below.
                         case PropertiesReaderService.TypeChangeKind.BecomesNo:
                             nonYesNo.Add(Describe(target) + " = '" + check.Value + "'");
-                            numberTargets.Add(target);
+                            targetsToChange.Add(target);
                             break;
                         // NotConvertible values stay with their old type and are listed in the
                         // prompt and in the final report.
@@ -1753,7 +1753,7 @@ namespace PropertyManagerAddIn
                             break;
                         // All other kinds are changed without a specific warning.
                         default:
-                            numberTargets.Add(target);
+                            targetsToChange.Add(target);
                             break;
                     }
                 }
@@ -1785,13 +1785,13 @@ namespace PropertyManagerAddIn
 
                 // When every property is skipped, the prompt becomes an information box and
                 // nothing is written.
-                if (numberTargets.Count == 0)
+                if (targetsToChange.Count == 0)
                 {
                     MessageBox.Show(prompt + "Nothing to change.", "Property type", MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
 
-                prompt += "Change the type of " + numberTargets.Count + " propert" + (numberTargets.Count == 1 ? "y" : "ies") + "?";
+                prompt += "Change the type of " + targetsToChange.Count + " propert" + (targetsToChange.Count == 1 ? "y" : "ies") + "?";
                 // Cancel aborts the whole change, including the properties that had no issue.
                 if (MessageBox.Show(prompt, "Property type", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
                 {
@@ -1804,7 +1804,7 @@ namespace PropertyManagerAddIn
             {
                 // Second pass writes each type change inside Write; each failure is recorded and
                 // the loop goes on.
-                foreach (PropertyTarget target in numberTargets)
+                foreach (PropertyTarget target in targetsToChange)
                 {
                     string error;
                     try { error = Write(() => m_PrpsReader.SetPropertyType(target, newType, allowNo: true)); }
@@ -1822,7 +1822,7 @@ namespace PropertyManagerAddIn
 
                 // Reads the changed properties back so cells show the value as the model stores it
                 // after the change.
-                RefreshTargets(numberTargets);
+                RefreshTargets(targetsToChange);
             }
             finally
             {
