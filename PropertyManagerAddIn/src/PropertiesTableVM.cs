@@ -2228,9 +2228,7 @@ namespace PropertyManagerAddIn
                 // The value list is built once per column from the currently filtered table, so
                 // values already excluded by other filters aren't offered; later opens reuse it
                 // with its ticks.
-                DataTable tableNotContainingColumns = FilteredPropertiesTable;
-                var rowDataForFilter = GetDataForColumn(columnName, tableNotContainingColumns);
-                RowDataForFilter.Add(new RowData { Name = columnName, ColumnData = rowDataForFilter });
+                RowDataForFilter.Add(new RowData { Name = columnName, ColumnData = GetDataForColumn(columnName, FilteredPropertiesTable) });
             }
 
             List<PropertiesTableVM.ListItem> selectedContent = RowDataForFilter.Single(item => item.Name == columnName).ColumnData;
