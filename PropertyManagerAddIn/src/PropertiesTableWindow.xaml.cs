@@ -29,7 +29,6 @@ using System.Windows.Documents;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media.Animation;
 using System.ComponentModel;
-using DataGridControl = System.Windows.Controls.DataGrid;
 using System.Windows.Media.Effects;
 using SolidWorks.Interop.sldworks;
 using Xarial.XCad.SolidWorks.UI;
@@ -52,7 +51,7 @@ namespace PropertyManagerAddIn
         /// <summary>
         /// Set to the grid that raised the latest selection change.
         /// </summary>
-        private DataGridControl m_grid;
+        private DataGrid m_grid;
         private double totalTime = 2000; // 2 seconds for the scroll animation; can be changed
         private int initialDelay = 35; // intital delay at which the scrollviwer scrolls
         private int minDelay = 5; // the the fastest scrolling of the scroll viewer; the smaller the number, the faster the scroll
@@ -245,7 +244,7 @@ namespace PropertyManagerAddIn
             return m_propertiesTableVM.OriginalPropertiesTable?.Columns
                 .Cast<DataColumn>()
                 .Select(c => c.ColumnName)
-                .Where(n => n != "__RowId")
+                .Where(n => n != PropertiesTableVM.ROW_ID_COLUMN)
                 .ToList() ?? new List<string>();
         }
 
@@ -598,7 +597,7 @@ namespace PropertyManagerAddIn
         private void DataGrid_AutoGeneratingColumn(object sender, DataGridAutoGeneratingColumnEventArgs e)
         {
             // The internal row id column backs the data but is never shown as a column.
-            if (e.PropertyName == "__RowId")
+            if (e.PropertyName == PropertiesTableVM.ROW_ID_COLUMN)
             {
                 e.Cancel = true;
                 return;
