@@ -639,11 +639,11 @@ namespace PropertyManagerAddIn
 
             var cells = NameOfDataGrid1.SelectedCells.ToList();
             var types = m_propertiesTableVM.GetSelectedPropertyTypes(
-                cells, out bool allWritable, out bool sampleLimited);
+                cells, out bool hasProperties, out bool tooMany);
 
-            // The whole submenu is disabled unless every selected property is writable and the
-            // locked model may be edited.
-            PropertyTypeMenu.IsEnabled = allWritable && m_propertiesTableVM.CanEditLockedModel;
+            // The whole submenu is disabled unless the selection holds an editable property and
+            // the locked model may be edited.
+            PropertyTypeMenu.IsEnabled = hasProperties && m_propertiesTableVM.CanEditLockedModel;
 
             if (!PropertyTypeMenu.IsEnabled)
             {
@@ -671,7 +671,7 @@ namespace PropertyManagerAddIn
 
             // When the selection was too large to sample fully, a disabled note is shown above the
             // options.
-            if (sampleLimited)
+            if (tooMany)
             {
                 PropertyTypeMenu.Items.Add(new MenuItem
                 {
