@@ -242,8 +242,8 @@ namespace PropertyManagerAddIn.Windows
         private static int ChildDisplayInBom(SolidWorks.Interop.sldworks.Component2 comp, string config)
         {
             // The option is read from the named configuration of an assembly model. Parts,
-            // unloaded models and unknown configuration names all return 1, the host's default,
-            // which lists the children.
+            // unloaded models and unknown configuration names all return 1 (named Hide in the
+            // host's constants), the host's default, which lists the children.
             var doc = comp.GetModelDoc2() as SolidWorks.Interop.sldworks.ModelDoc2;
             if (doc != null && doc.GetType() == (int)SolidWorks.Interop.swconst.swDocumentTypes_e.swDocASSEMBLY)
             {
@@ -251,7 +251,7 @@ namespace PropertyManagerAddIn.Windows
                 if (conf != null)
                     return conf.ChildComponentDisplayInBOM;
             }
-            return 1;
+            return (int)SolidWorks.Interop.swconst.swChildComponentInBOMOption_e.swChildComponentsHide;
         }
 
         /// <summary>
@@ -319,9 +319,9 @@ namespace PropertyManagerAddIn.Windows
                         ThrowIfCancelled();
                     }
 
-                    // Children for which GetSuppression returns 0 are skipped together with their
-                    // whole sub-tree: they get no row and are not walked.
-                    if (child.GetSuppression() == 0)
+                    // Suppressed children are skipped together with their whole sub-tree: they get
+                    // no row and are not walked.
+                    if (child.GetSuppression() == (int)SolidWorks.Interop.swconst.swComponentSuppressionState_e.swComponentSuppressed)
                         continue;
                     // Components excluded from the BOM are not counted unless asked for
                     if (child.ExcludeFromBOM && !includeExcluded)
