@@ -595,7 +595,7 @@ namespace PropertyManagerAddIn.Windows
                 {
                     if (view != null)
                         view.EnableGraphicsUpdate = graphicsWereEnabled;
-                    ((SolidWorks.Interop.sldworks.FeatureManager)featMgr).EnableFeatureTree = treeWasEnabled;
+                    featMgr.EnableFeatureTree = treeWasEnabled;
                     swApp.CommandInProgress = commandWasInProgress;
                 }
                 catch
@@ -678,7 +678,7 @@ namespace PropertyManagerAddIn.Windows
 
             // Properties go to the row's referenced configuration, so two configurations of one
             // file each get their own count.
-            var cpm = model.Extension.get_CustomPropertyManager(row.Configuration) as SolidWorks.Interop.sldworks.CustomPropertyManager;
+            var cpm = model.Extension.get_CustomPropertyManager(row.Configuration);
             if (cpm == null)
                 return "configuration not found";
 
@@ -735,7 +735,7 @@ namespace PropertyManagerAddIn.Windows
                     var folder = feat.GetSpecificFeature2() as SolidWorks.Interop.sldworks.BodyFolder;
                     if (folder != null && folder.Type == WeldmentCutListFolder)
                     {
-                        var cpm = feat.CustomPropertyManager as SolidWorks.Interop.sldworks.CustomPropertyManager;
+                        var cpm = feat.CustomPropertyManager;
                         if (cpm != null)
                         {
                             // wrote is set before the add as soon as a folder has a property
