@@ -323,7 +323,7 @@ namespace PropertyManagerAddIn
 
                     // A false result is reported as a ToolBox component, since that is the only
                     // failure this method names.
-                    if (m_PrpsReader.WriteProperties(filePathString, configurationString, e.Column.ColumnName.ToString(), e.Row[e.Column, DataRowVersion.Proposed].ToString()))
+                    if (m_PrpsReader.WriteProperties(filePathString, configurationString, e.Column.ColumnName, e.Row[e.Column, DataRowVersion.Proposed].ToString()))
                     {
                     }
                     else
@@ -827,11 +827,10 @@ namespace PropertyManagerAddIn
             {
                 foreach (DataRow row in dataTable.Rows)
                 {
-                    string originalData = row[columnName].ToString();
                     properties.Add(new ListItem
                     {
                         IsSelected = true,
-                        Text = originalData,
+                        Text = row[columnName].ToString(),
                     });
                 }
             }
@@ -1051,11 +1050,10 @@ namespace PropertyManagerAddIn
             List<ListItem> filterContent = new List<ListItem>();
             foreach (DataColumn column in originalData.Columns)
             {
-                string originalData0 = column.ColumnName.ToString();
                 filterContent.Add(new ListItem
                 {
                     IsSelected = true,
-                    Text = originalData0,
+                    Text = column.ColumnName,
                 });
             }
             return filterContent;
