@@ -2659,11 +2659,11 @@ namespace PropertyManagerAddIn
                 return;
             }
 
-            // Only cells of data rows in editable columns are cleared.
-            // Cells showing the missing-property placeholder are left absent.
+            // Only cells of data rows in editable columns are cleared; missing properties (the
+            // cells showing the placeholder) are left absent, as DeleteProperties does.
             var targets = cells.Where(c => c.Item is DataRowView)
                 .Select(c => (Row: ((DataRowView)c.Item).Row, Column: c.Column.Header.ToString()))
-                .Where(t => !Equals(t.Row[t.Column], PropertiesReaderService.Constants.emptyValue)).ToList();
+                .Where(t => GetColumnCell(t.Row, t.Column) != null).ToList();
 
             if (!ConfirmOverwriteOfLinkedValues(targets))
             {
